@@ -32,11 +32,10 @@ namespace Channel_Generator
             getURL = urlTemplate.Replace("IP_ADDR", IP_Addr);
 
             // Pull XML from HDHomeRun server
-            string result = getXML();
-            if (string.IsNullOrEmpty(result)) {
+            xml = getXML();
+            if (string.IsNullOrEmpty(xml)) {
                 return;
             }
-            xml = result;
 
             // Parse Data
             XmlDocument xDoc = new XmlDocument();
